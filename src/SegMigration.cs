@@ -53,7 +53,7 @@ namespace segmentMigrationplugin
         /// refresh every 15 minutes; static segments drop the query, disable refresh and rely only
         /// on the included member IDs.
         /// </summary>
-        public string CreateSegmentDefinition(ITracingService tracing,IOrganizationService service, OBMEntity obmEntity,string contactid,string query,string errors)
+        public string CreateSegmentDefinition(ITracingService tracing,IOrganizationService service, OBMEntity obmEntity,string contactid,string query,ref string errors)
         {
             OptionSetValue val = obmEntity.SegmentType;
             bool flag = false;
@@ -94,8 +94,6 @@ namespace segmentMigrationplugin
             }
             catch(FaultException<OrganizationServiceFault> ex)
             {
-                // errors is a string passed by value, so this append is not seen by the caller;
-                // the caller sees only the empty ID returned here.
                 errors += ex.Detail.Message;
                 return string.Empty;
             }
@@ -104,7 +102,7 @@ namespace segmentMigrationplugin
         /// Creates the new segment record that points at the definition through
         /// msdynmkt_sourcesegmentuid. Type 11 is used for dynamic segments and 10 for all others.
         /// </summary>
-        public string CreateSegment(ITracingService tracing,IOrganizationService service,string segmentDefinitionID,OBMEntity obmEntity,string errors)
+        public string CreateSegment(ITracingService tracing,IOrganizationService service,string segmentDefinitionID,OBMEntity obmEntity,ref string errors)
         {
             OptionSetValue val = obmEntity.SegmentType;
             int type = 10;
@@ -142,10 +140,10 @@ namespace segmentMigrationplugin
             }
         }
         /// <summary>
-        /// Reads only the columns that OBMEntity maps. On failure it returns null, and Execute then
-        /// fails when it reads SegmentType, so that exception is the one reported.
+        /// Reads only the columns that OBMEntity maps. On failure it adds the message to errors and
+        /// returns null, and Execute then fails when it reads SegmentType.
         /// </summary>
-        private static OBMEntity GetOBMQuery(IOrganizationService service, Guid OBMsegmentID, string errors)
+        private static OBMEntity GetOBMQuery(IOrganizationService service, Guid OBMsegmentID, ref string errors)
         {
             try
             {
@@ -195,7 +193,7 @@ namespace segmentMigrationplugin
         /// Overwrites only the part that matters for the type: the query for dynamic segments, the
         /// member list for static ones. The name is left as it is.
         /// </summary>
-        private static void UpdateSegmentDefinition(IOrganizationService service,string segmentDefinitonID,string query,int type,string contacts,string errors)
+        private static void UpdateSegmentDefinition(IOrganizationService service,string segmentDefinitonID,string query,int type,string contacts,ref string errors)
         {
             ColumnSet cols = new ColumnSet("msdynmkt_name", "msdynmkt_segmentquery", "msdynmkt_includedmembers");
             Entity SegDef = service.Retrieve("msdynmkt_segmentdefinition", new Guid(segmentDefinitonID), cols);
@@ -258,7 +256,7 @@ namespace segmentMigrationplugin
 
                 tracingService.Trace("Got segment guid");
 
-                OBMEntity obmEntity = GetOBMQuery(service, obmSegmentGuid, errors);
+                OBMEntity obmEntity = GetOBMQuery(service, obmSegmentGuid, ref errors);
 
                 tracingService.Trace("retieved query");
 
@@ -297,14 +295,14 @@ namespace segmentMigrationplugin
                     var seqDefID = segmentEntity.GetAttributeValue<string>("msdynmkt_sourcesegmentuid");
                     tracingService.Trace("segment def id new:" + seqDefID);
 
-                    UpdateSegmentDefinition(service,seqDefID,fetchxml,obmEntity.SegmentType.Value,contactList,errors);
+                    UpdateSegmentDefinition(service,seqDefID,fetchxml,obmEntity.SegmentType.Value,contactList,ref errors);
                 }
                 else
                 {
                     tracingService.Trace("Creating new record");
-                    string segmentDefID = CreateSegmentDefinition(tracingService,service,obmEntity,contactList,fetchxml,errors);
+                    string segmentDefID = CreateSegmentDefinition(tracingService,service,obmEntity,contactList,fetchxml,ref errors);
                     tracingService.Trace("segment def created");
-                    rtmID = CreateSegment(tracingService,service,segmentDefID,obmEntity,errors);
+                    rtmID = CreateSegment(tracingService,service,segmentDefID,obmEntity,ref errors);
                     tracingService.Trace(rtmID.ToString());
 
                 }
@@ -314,8 +312,7 @@ namespace segmentMigrationplugin
                 errors += ex.Message;
             }
 
-            // The response reads "Success" whenever no message reached errors. Failures inside
-            // helpers that append to their own copy of errors do not count.
+            // The response reads "Success" whenever no message reached errors.
             if (string.IsNullOrEmpty(errors))
             {
                 errors = "Success";

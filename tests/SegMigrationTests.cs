@@ -22,6 +22,15 @@ namespace segmentMigrationplugin.Tests
         }
 
         [Fact]
+        public void ReportsASegmentThatDoesNotExist()
+        {
+            var id = Guid.NewGuid();
+            var response = new TestOrg().Migrate(id);
+
+            Assert.Contains($"msdyncrm_segment With Id = {id} Does Not Exist", response.GetProperty("MainResponse").GetString());
+        }
+
+        [Fact]
         public void TranslatesASecondTryTokenAndReusesAMigratedSubSegment()
         {
             var org = new TestOrg();

@@ -399,8 +399,8 @@ namespace segmentMigrationplugin.Logic
                     {
                         queryV1 = migration.GetContactList(_tracingService, _organizationService, obmSeg2);
                     }
-                    var mktSeg2JSON = migration.CreateSegmentDefinition(_tracingService, _organizationService, obmSeg2, queryV1, queryv2, json);
-                    newSeg = migration.CreateSegment(_tracingService, _organizationService, mktSeg2JSON, obmSeg2, json);
+                    var mktSeg2JSON = migration.CreateSegmentDefinition(_tracingService, _organizationService, obmSeg2, queryV1, queryv2, ref json);
+                    newSeg = migration.CreateSegment(_tracingService, _organizationService, mktSeg2JSON, obmSeg2, ref json);
                     // The name is swapped for the id of the segment just created, in the same
                     // format as an existing one.
                     query = query.Replace(match.Groups[1].Value, $@"SEGMENT_CJO_ID_{newSeg.Replace("-", "")}");
