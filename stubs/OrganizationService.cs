@@ -114,9 +114,14 @@ namespace DataverseStub
             return value is OptionSetValue o ? o.Value.ToString() : Convert.ToString(value);
         }
 
-        private static object SortKey(object value)
+        private static IEnumerable<Entity> Order(IEnumerable<Entity> records, string attribute, bool descending)
         {
-            return value is OptionSetValue o ? o.Value : value;
+            object key(Entity e)
+            {
+                var value = e.GetAttributeValue<object>(attribute);
+                return value is OptionSetValue o ? o.Value : value;
+            }
+            return descending ? records.OrderByDescending(key) : records.OrderBy(key);
         }
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
@@ -138,12 +143,7 @@ namespace DataverseStub
                 found = found.Where(e => string.Equals(Text(e.GetAttributeValue<object>(attribute)), value, StringComparison.OrdinalIgnoreCase));
             }
             foreach (var order in entity.Elements("order"))
-            {
-                var attribute = order.Attribute("attribute").Value;
-                found = (string)order.Attribute("descending") == "true"
-                    ? found.OrderByDescending(e => SortKey(e.GetAttributeValue<object>(attribute)))
-                    : found.OrderBy(e => SortKey(e.GetAttributeValue<object>(attribute)));
-            }
+                found = Order(found, order.Attribute("attribute").Value, (string)order.Attribute("descending") == "true");
             var columns = entity.Elements("attribute").Select(a => a.Attribute("name").Value).ToList();
             return new EntityCollection(found.Select(e => Copy(e, columns)).ToList()) { EntityName = entityName };
         }
@@ -196,9 +196,7 @@ namespace DataverseStub
             var members = Records.Where(e => e.LogicalName == "contact" && memberIds.Contains(e.Id));
             var order = Regex.Match(query, @"ORDERBY\((\w+)\s+(ASC|DESC)\)");
             if (order.Success)
-                members = order.Groups[2].Value == "DESC"
-                    ? members.OrderByDescending(e => SortKey(e.GetAttributeValue<object>(order.Groups[1].Value)))
-                    : members.OrderBy(e => SortKey(e.GetAttributeValue<object>(order.Groups[1].Value)));
+                members = Order(members, order.Groups[1].Value, order.Groups[2].Value == "DESC");
             var skip = Regex.Match(query, @"SKIP\((\d+)\)");
             var take = Regex.Match(query, @"TAKE\((\d+)\)");
             members = members.Skip(skip.Success ? int.Parse(skip.Groups[1].Value) : 0);
