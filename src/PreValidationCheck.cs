@@ -206,6 +206,7 @@ namespace segmentMigrationplugin
             // for a relationship pointing back to entityName.
             for (int i = 0; i <= 1; i++)
             {
+                result = 0;
                 try
                 {
                     if (i == 1)
@@ -231,8 +232,7 @@ namespace segmentMigrationplugin
                 catch (Exception e)
                 {
                     errorMessage = errorMessage + e.Message;
-                    // result is never reset, so once a metadata request fails, every later pass
-                    // also skips the lookup and the method returns an empty string.
+                    // A failed metadata request skips only this pass's lookup.
                     result = 1;
                 }
 

@@ -104,6 +104,10 @@ namespace segmentMigrationplugin
         /// </summary>
         public string CreateSegment(ITracingService tracing,IOrganizationService service,string segmentDefinitionID,OBMEntity obmEntity,ref string errors)
         {
+            // An empty ID means the definition create failed and its message is already in errors;
+            // no segment is created without a definition.
+            if (segmentDefinitionID == string.Empty)
+                return string.Empty;
             OptionSetValue val = obmEntity.SegmentType;
             int type = 10;
             if (val.Value == _Dynamic_)
@@ -118,8 +122,6 @@ namespace segmentMigrationplugin
             segment.Attributes.Add("msdynmkt_baseentitylogicalname", "contact");
             segment.Attributes.Add("statecode", new OptionSetValue(1));
             segment.Attributes.Add("statuscode", new OptionSetValue(2));
-            // If the definition create failed, this is an empty string, and the segment is still
-            // created.
             segment.Attributes.Add("msdynmkt_sourcesegmentuid", segmentDefinitionID);
 
             Entity seg = segment;

@@ -29,8 +29,8 @@ namespace segmentMigrationplugin.Tests
         public void MigratesADynamicSegment()
         {
             var org = new TestOrg();
-            var member = org.Contact("Nancy Davolio");
-            org.Segment("Newsletter", TestOrg.Static, size: 1, members: member);
+            var members = Enumerable.Range(0, 201).Select(i => org.Contact("Contact " + i)).ToArray();
+            org.Segment("Newsletter", TestOrg.Static, size: members.Length, members: members);
             var id = org.Segment("Seattle Contacts", TestOrg.Dynamic, Query);
 
             var response = org.Migrate(id);
@@ -47,6 +47,8 @@ namespace segmentMigrationplugin.Tests
             Assert.Equal(15, definition["msdynmkt_segmentrefreshintervalminutes"]);
             Assert.Equal(false, definition["msdynmkt_disablesegmentrefresh"]);
             Assert.Equal(2, org.All("msdynmkt_segmentdefinition").Count);
+            var subDefinition = org.Service.Retrieve("msdynmkt_segmentdefinition", new Guid((string)subSegment["msdynmkt_sourcesegmentuid"]), new ColumnSet(true));
+            Assert.Equal(201, ((string)subDefinition["msdynmkt_includedmembers"]).Split(',').Length);
         }
 
         [Fact]

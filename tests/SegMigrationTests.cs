@@ -21,6 +21,38 @@ namespace segmentMigrationplugin.Tests
             Assert.Empty(org.All("msdynmkt_segment"));
         }
 
+        [Theory]
+        [InlineData("Create 1")] // the sub-segment's definition
+        [InlineData("Create 2")] // the sub-segment
+        [InlineData("Create 3")] // the definition
+        [InlineData("Create 4")] // the segment
+        public void ReportsAFailedCreateAndMakesNoSegmentWithoutADefinition(string failingRequest)
+        {
+            var org = new TestOrg { FailingRequest = failingRequest };
+            org.Segment("Newsletter", TestOrg.Static);
+            var id = org.Segment("Seattle Contacts", TestOrg.Dynamic, "PROFILE(contact, c1) INTERSECT SEGMENT(Newsletter)");
+
+            var response = org.Migrate(id);
+
+            Assert.Equal("Create failed", response.GetProperty("MainResponse").GetString());
+            Assert.Equal("", response.GetProperty("MainSegmentId").GetString());
+            Assert.DoesNotContain(org.All("msdynmkt_segment"), s => (string)s["msdynmkt_sourcesegmentuid"] == "");
+        }
+
+        [Fact]
+        public void ReportsAFailedUpdate()
+        {
+            var org = new TestOrg();
+            var id = org.Segment("Newsletter", TestOrg.Static);
+            var first = org.Migrate(id).GetProperty("MainSegmentId").GetString();
+            org.FailingRequest = "Update 1";
+
+            var response = org.Migrate(id);
+
+            Assert.Equal("Update failed", response.GetProperty("MainResponse").GetString());
+            Assert.Equal(first, response.GetProperty("MainSegmentId").GetString());
+        }
+
         [Fact]
         public void ReportsASegmentThatDoesNotExist()
         {

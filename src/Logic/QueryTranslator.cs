@@ -145,9 +145,9 @@ namespace segmentMigrationplugin.Logic
                 // The alias is the text after the first comma, so every PROFILE(...) must contain
                 // a comma. Otherwise indexing throws, and Translate rewraps the error.
                 var tag = n[1].Trim();
-                // These are plain text replacements across the whole query, so any other text
-                // equal to ", alias" or "alias." is removed as well.
-                query = query.Replace($@", {tag}", string.Empty).Replace($@"{tag}.", string.Empty);
+                // ", alias" and "alias." are removed across the whole query, but only where the
+                // alias stands alone, not as the end or start of a longer name.
+                query = Regex.Replace(query, $@", {Regex.Escape(tag)}(?!\w)|(?<!\w){Regex.Escape(tag)}\.", string.Empty);
             });
 
             _tracingService.Trace(json);
@@ -323,7 +323,7 @@ namespace segmentMigrationplugin.Logic
                                 }
 
                                 // Update the part that needed translation
-                                translatedData = Regex.Replace(translatedData, filterPattern, @".FILTER(" + translatedJson + ") .HAVING");
+                                translatedData = Regex.Replace(translatedData, filterPattern, @".FILTER(" + translatedJson + ") .HAVING", RegexOptions.Singleline);
                             }
                         }
 
@@ -358,6 +358,7 @@ namespace segmentMigrationplugin.Logic
                                 <attribute name='msdyncrm_segmentid'/>
                                 <attribute name='msdyncrm_segmentquery'/>
                                 <attribute name='msdyncrm_segmenttype'/>
+                                <attribute name='msdyncrm_segmentsize'/>
                                 <filter type='and'>
                                 <condition attribute='msdyncrm_segmentqueryname' operator='eq' value='{SecurityElement.Escape(displayName)}'/>
                                 </filter>
@@ -376,8 +377,8 @@ namespace segmentMigrationplugin.Logic
                 newSeg = SegmentExist(_organizationService, rtmSegname);
                 if (newSeg != string.Empty)
                 {
-                    // The replacement applies to every occurrence of the name text in the query.
-                    query = query.Replace(match.Groups[1].Value, $@"SEGMENT_CJO_ID_{newSeg.Replace("-", "")}");
+                    // The replacement applies to every occurrence of this SEGMENT(name) in the query.
+                    query = query.Replace(match.Value, $@"SEGMENT(SEGMENT_CJO_ID_{newSeg.Replace("-", "")})");
                 }
                 else
                 {
@@ -401,9 +402,12 @@ namespace segmentMigrationplugin.Logic
                     }
                     var mktSeg2JSON = migration.CreateSegmentDefinition(_tracingService, _organizationService, obmSeg2, queryV1, queryv2, ref json);
                     newSeg = migration.CreateSegment(_tracingService, _organizationService, mktSeg2JSON, obmSeg2, ref json);
+                    // A failed create stops the translation, and Translate passes its message on.
+                    if (json != string.Empty)
+                        throw new ArgumentException(json);
                     // The name is swapped for the id of the segment just created, in the same
                     // format as an existing one.
-                    query = query.Replace(match.Groups[1].Value, $@"SEGMENT_CJO_ID_{newSeg.Replace("-", "")}");
+                    query = query.Replace(match.Value, $@"SEGMENT(SEGMENT_CJO_ID_{newSeg.Replace("-", "")})");
 
                 }
 
