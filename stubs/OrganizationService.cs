@@ -90,7 +90,7 @@ namespace DataverseStub
             return record;
         }
 
-        private static FaultException<OrganizationServiceFault> Fault(string message)
+        public static FaultException<OrganizationServiceFault> Fault(string message)
         {
             return new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = message }, new FaultReason(message));
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ServiceModel;
 using System.Text.Json;
 using DataverseStub;
 using Microsoft.Xrm.Sdk;
@@ -68,7 +67,7 @@ namespace segmentMigrationplugin.Tests
         {
             _requests[request.RequestName] = _requests.TryGetValue(request.RequestName, out var count) ? count + 1 : 1;
             if (FailingRequest == request.RequestName + " " + _requests[request.RequestName])
-                throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = request.RequestName + " failed" }, new FaultReason(request.RequestName + " failed"));
+                throw OrganizationService.Fault(request.RequestName + " failed");
             return Service.Execute(request);
         }
 
