@@ -61,7 +61,7 @@ namespace segmentMigrationplugin.Logic
                         entity2Name = entityName;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // If metadata for one entity cannot be read, that pass is skipped. If both
                     // passes fail, the method returns an empty string.
@@ -73,7 +73,7 @@ namespace segmentMigrationplugin.Logic
                     // treats that ambiguity the same as no match.
                     currentRelationship = retrieveEntityResponseObj.EntityMetadata.ManyToOneRelationships.SingleOrDefault(r => r.ReferencingAttribute == columnName && r.ReferencedEntity == entity2Name);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     currentRelationship = null;
                 }
@@ -85,7 +85,7 @@ namespace segmentMigrationplugin.Logic
                         // and target filter.
                         currentRelationship = retrieveEntityResponseObj.EntityMetadata.OneToManyRelationships.SingleOrDefault(r => r.ReferencingAttribute == columnName && r.ReferencedEntity == entity2Name);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         currentRelationship = null;
                     }
