@@ -15,7 +15,7 @@ namespace segmentMigrationplugin
         /// Option value the code treats as a dynamic segment type. Any other value is reported as
         /// static.
         /// </summary>
-        const int _Dynamic_ = 192350000;
+        const int DynamicSegmentType = 192350000;
         private static string InteractionBehavioralCheck(ITracingService tracing, IOrganizationService service, string OBMQuery)
         {
             string error = "";
@@ -162,7 +162,7 @@ namespace segmentMigrationplugin
                     tracing.Trace(queryOfSubSegment);
                     // Only dynamic sub-segments whose own query references SEGMENT are rejected.
                     // Static sub-segments and single-level references pass.
-                    if (typeOfSubSegment == _Dynamic_ && queryOfSubSegment.Contains("SEGMENT"))
+                    if (typeOfSubSegment == DynamicSegmentType && queryOfSubSegment.Contains("SEGMENT"))
                     {
                         error = "The current segment is a Multilevel Segment, a feature not available in RTM. Consider removing the circular reference and republishing the segment in RTM.";
                         break;
@@ -364,7 +364,7 @@ namespace segmentMigrationplugin
             PreValidationResponse response = new PreValidationResponse();
             response.SegmentType = "Static Segment";
             int typeOfSegment = segObj.SegmentType.Value;
-            if (typeOfSegment == _Dynamic_)
+            if (typeOfSegment == DynamicSegmentType)
                 response.SegmentType = "Dynamic Segment";
             int sizeOfSegment = segObj.SegmentSize;
             // Every check reports failure by throwing. Only the first failure's message is
@@ -373,9 +373,9 @@ namespace segmentMigrationplugin
             {
                 // Only static segments are size-limited: 100 or more members is rejected, and a
                 // dynamic segment's size is ignored.
-                if (sizeOfSegment >= 100 && typeOfSegment != _Dynamic_)
+                if (sizeOfSegment >= 100 && typeOfSegment != DynamicSegmentType)
                     throw new ArgumentException("This segment contains more than 100 static members which is not supported in RTM. Consider changing to a dynamic segment before migration.");
-                if (typeOfSegment == _Dynamic_)
+                if (typeOfSegment == DynamicSegmentType)
                 {
                     tracer.Trace("Inside the dynamic func");
                     response.SegmentType = "Dynamic Segment";

@@ -21,7 +21,7 @@ namespace segmentMigrationplugin
         /// Option value of msdyncrm_segmenttype that marks a dynamic segment; every other value
         /// takes the static path.
         /// </summary>
-        const int _Dynamic_ = 192350000;
+        const int DynamicSegmentType = 192350000;
 
         public string GetContactList(ITracingService tracing,IOrganizationService service,OBMEntity obmEntity)
         {
@@ -58,7 +58,7 @@ namespace segmentMigrationplugin
             OptionSetValue val = obmEntity.SegmentType;
             bool flag = false;
             int interval = 0;
-            if (val.Value == _Dynamic_)
+            if (val.Value == DynamicSegmentType)
             {
                 interval = 15;
             }
@@ -110,7 +110,7 @@ namespace segmentMigrationplugin
                 return string.Empty;
             OptionSetValue val = obmEntity.SegmentType;
             int type = 10;
-            if (val.Value == _Dynamic_)
+            if (val.Value == DynamicSegmentType)
             {
                 type = 11;
             }
@@ -200,7 +200,7 @@ namespace segmentMigrationplugin
             ColumnSet cols = new ColumnSet("msdynmkt_name", "msdynmkt_segmentquery", "msdynmkt_includedmembers");
             Entity SegDef = service.Retrieve("msdynmkt_segmentdefinition", new Guid(segmentDefinitonID), cols);
             Entity segmentDef = new Entity("msdynmkt_segmentdefinition", SegDef.Id);
-            if (type == _Dynamic_)
+            if (type == DynamicSegmentType)
             {
                 segmentDef["msdynmkt_segmentquery"] = query;
             }
@@ -265,7 +265,7 @@ namespace segmentMigrationplugin
                 
                 // Only dynamic segments are validated and translated; static segments skip
                 // validation and are migrated by listing their current members.
-                if (obmEntity.SegmentType.Value == _Dynamic_)
+                if (obmEntity.SegmentType.Value == DynamicSegmentType)
                 {
                     OBMMigrationValidator segmentPreValidator = new OBMMigrationValidator(tracingService, service, obmEntity);
 

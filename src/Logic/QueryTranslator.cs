@@ -22,7 +22,7 @@ namespace segmentMigrationplugin.Logic
         /// This option set value marks a dynamic segment. It is compared against SegmentType when
         /// choosing how to rebuild a missing sub-segment.
         /// </summary>
-        private const Int32 _Dynamic_ = 192350000;
+        private const Int32 DynamicSegmentType = 192350000;
         public QueryTranslator(ITracingService tracingService, IOrganizationService organizationService)
         {
             _organizationService = organizationService;
@@ -389,7 +389,7 @@ namespace segmentMigrationplugin.Logic
                     // Dynamic segments have their own query translated recursively, so nested
                     // sub-segments are also created. Other segments are rebuilt from their contact
                     // list.
-                    if (obmSeg2.SegmentType.Value == _Dynamic_)
+                    if (obmSeg2.SegmentType.Value == DynamicSegmentType)
                     {
                         // A fresh translator is used, sharing the same services. Recursion depth
                         // follows how deeply segments are nested.
