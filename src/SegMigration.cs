@@ -41,12 +41,9 @@ namespace segmentMigrationplugin
             OrganizationResponse response = service.Execute(request);
 
             EntityCollection ec = (EntityCollection)response.Results["OutputCollection"];
-            string ContactIDList = string.Empty;
             // Produces a comma-separated list of contact IDs; an empty result gives an empty
             // string, which becomes the included members as is.
-            ContactIDList = String.Join(",", ec.Entities.Select(entity => entity.Id.ToString()));
-
-            return ContactIDList;
+            return String.Join(",", ec.Entities.Select(entity => entity.Id.ToString()));
         }
         /// <summary>
         /// Creates the new segment definition. Dynamic segments keep the translated query and
@@ -56,7 +53,7 @@ namespace segmentMigrationplugin
         public string CreateSegmentDefinition(ITracingService tracing,IOrganizationService service, OBMEntity obmEntity,string contactid,string query,ref string errors)
         {
             OptionSetValue val = obmEntity.SegmentType;
-            bool flag = false;
+            bool disableRefresh = false;
             int interval = 0;
             if (val.Value == DynamicSegmentType)
             {
@@ -65,7 +62,7 @@ namespace segmentMigrationplugin
             else
             {
                 query = string.Empty;
-                flag = true;
+                disableRefresh = true;
             }
             tracing.Trace(contactid);
             Entity segmentDefinition = new Entity("msdynmkt_segmentdefinition");
@@ -75,14 +72,12 @@ namespace segmentMigrationplugin
             segmentDefinition.Attributes.Add("statuscode", new OptionSetValue(723270001));
             segmentDefinition.Attributes.Add("msdynmkt_includedmembers", contactid);
             segmentDefinition.Attributes.Add("msdynmkt_excludedmembers", string.Empty);
-            segmentDefinition.Attributes.Add("msdynmkt_disablesegmentrefresh", flag);
+            segmentDefinition.Attributes.Add("msdynmkt_disablesegmentrefresh", disableRefresh);
             segmentDefinition.Attributes.Add("msdynmkt_segmentrefreshintervalminutes", interval);
 
-
-            Entity segDef = segmentDefinition;
             CreateRequest request = new CreateRequest
             {
-                Target = segDef
+                Target = segmentDefinition
             };
 
             try
@@ -124,10 +119,9 @@ namespace segmentMigrationplugin
             segment.Attributes.Add("statuscode", new OptionSetValue(2));
             segment.Attributes.Add("msdynmkt_sourcesegmentuid", segmentDefinitionID);
 
-            Entity seg = segment;
             CreateRequest request = new CreateRequest
             {
-                Target = seg
+                Target = segment
             };
             try
             {
@@ -145,15 +139,13 @@ namespace segmentMigrationplugin
         /// Reads only the columns that OBMEntity maps. On failure it adds the message to errors and
         /// returns null, and Execute then fails when it reads SegmentType.
         /// </summary>
-        private static OBMEntity GetOBMQuery(IOrganizationService service, Guid OBMsegmentID, ref string errors)
+        private static OBMEntity GetOBMSegment(IOrganizationService service, Guid OBMsegmentID, ref string errors)
         {
             try
             {
                 ColumnSet cols = new ColumnSet("msdyncrm_segmentquery", "msdyncrm_segmentname", "msdyncrm_segmentsize", "msdyncrm_segmenttype", "msdyncrm_segmentqueryname","msdyncrm_segmentid");
-                Entity OBMentity = service.Retrieve("msdyncrm_segment",OBMsegmentID , cols);
-                OBMEntity obmEntity = new OBMEntity(OBMentity);
-
-                return obmEntity;
+                Entity segmentRecord = service.Retrieve("msdyncrm_segment",OBMsegmentID , cols);
+                return new OBMEntity(segmentRecord);
             }
             catch(Exception ex)
             {
@@ -195,10 +187,10 @@ namespace segmentMigrationplugin
         /// Overwrites only the part that matters for the type: the query for dynamic segments, the
         /// member list for static ones. The name is left as it is.
         /// </summary>
-        private static void UpdateSegmentDefinition(IOrganizationService service,string segmentDefinitonID,string query,int type,string contacts,ref string errors)
+        private static void UpdateSegmentDefinition(IOrganizationService service,string segmentDefinitionID,string query,int type,string contacts,ref string errors)
         {
             ColumnSet cols = new ColumnSet("msdynmkt_name", "msdynmkt_segmentquery", "msdynmkt_includedmembers");
-            Entity SegDef = service.Retrieve("msdynmkt_segmentdefinition", new Guid(segmentDefinitonID), cols);
+            Entity SegDef = service.Retrieve("msdynmkt_segmentdefinition", new Guid(segmentDefinitionID), cols);
             Entity segmentDef = new Entity("msdynmkt_segmentdefinition", SegDef.Id);
             if (type == DynamicSegmentType)
             {
@@ -247,7 +239,7 @@ namespace segmentMigrationplugin
             string rtmID = string.Empty;
             string existingRtmID = string.Empty;
             string contactList = string.Empty;
-            string fetchxml = string.Empty;
+            string translatedQuery = string.Empty;
 
             tracingService.Trace("changed execution started");
 
@@ -258,7 +250,7 @@ namespace segmentMigrationplugin
 
                 tracingService.Trace("Got segment guid");
 
-                OBMEntity obmEntity = GetOBMQuery(service, obmSegmentGuid, ref errors);
+                OBMEntity obmEntity = GetOBMSegment(service, obmSegmentGuid, ref errors);
 
                 tracingService.Trace("retieved query");
 
@@ -276,8 +268,8 @@ namespace segmentMigrationplugin
                     QueryTranslator queryTranslator = new QueryTranslator(tracingService, service);
                     tracingService.Trace("Before translate: "+obmEntity.SegmentQuery);
 
-                    fetchxml = queryTranslator.Translate(obmEntity.SegmentQuery);
-                    tracingService.Trace(fetchxml);
+                    translatedQuery = queryTranslator.Translate(obmEntity.SegmentQuery);
+                    tracingService.Trace(translatedQuery);
 
                 }
                 else
@@ -294,18 +286,18 @@ namespace segmentMigrationplugin
                     existingRtmID = segmentEntity.Id.ToString();
                     // A null or malformed ID here makes new Guid throw inside
                     // UpdateSegmentDefinition, and that error ends up in the response.
-                    var seqDefID = segmentEntity.GetAttributeValue<string>("msdynmkt_sourcesegmentuid");
-                    tracingService.Trace("segment def id new:" + seqDefID);
+                    var segmentDefID = segmentEntity.GetAttributeValue<string>("msdynmkt_sourcesegmentuid");
+                    tracingService.Trace("segment def id new:" + segmentDefID);
 
-                    UpdateSegmentDefinition(service,seqDefID,fetchxml,obmEntity.SegmentType.Value,contactList,ref errors);
+                    UpdateSegmentDefinition(service,segmentDefID,translatedQuery,obmEntity.SegmentType.Value,contactList,ref errors);
                 }
                 else
                 {
                     tracingService.Trace("Creating new record");
-                    string segmentDefID = CreateSegmentDefinition(tracingService,service,obmEntity,contactList,fetchxml,ref errors);
+                    string segmentDefID = CreateSegmentDefinition(tracingService,service,obmEntity,contactList,translatedQuery,ref errors);
                     tracingService.Trace("segment def created");
                     rtmID = CreateSegment(tracingService,service,segmentDefID,obmEntity,ref errors);
-                    tracingService.Trace(rtmID.ToString());
+                    tracingService.Trace(rtmID);
 
                 }
 
@@ -322,7 +314,7 @@ namespace segmentMigrationplugin
 
             // Only one of the two IDs is ever set (created or existing), so joining them gives the
             // single segment ID, or an empty string on failure.
-            mainMigration.MainSegmentId = rtmID.ToString() + existingRtmID;
+            mainMigration.MainSegmentId = rtmID + existingRtmID;
             tracingService.Trace(mainMigration.MainSegmentId);
             mainMigration.MainResponse = errors;
             tracingService.Trace(mainMigration.MainResponse);
