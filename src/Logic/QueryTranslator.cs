@@ -135,7 +135,6 @@ namespace segmentMigrationplugin.Logic
             string profilePattern = @"PROFILE\(([^)]+)\)";
             MatchCollection profileStrings = Regex.Matches(query, profilePattern);
 
-            List<string> prfList = new List<string>();
             List<string> profileMatchs = profileStrings.Cast<Match>()
                         .Select(match => match.Groups[1].Value).Distinct().ToList();
 
@@ -350,8 +349,8 @@ namespace segmentMigrationplugin.Logic
             {
                 _tracingService.Trace("sub segment new record start func");
                 _tracingService.Trace(match.Groups[1].Value);
-                var displayName = match.Groups[1].Value;
-                string fetch1 = $@"<fetch>
+                var queryName = match.Groups[1].Value;
+                string fetch = $@"<fetch>
                                 <entity name='msdyncrm_segment'>
                                 <attribute name='msdyncrm_segmentname'/>
                                 <attribute name='msdyncrm_segmentqueryname'/>
@@ -360,17 +359,17 @@ namespace segmentMigrationplugin.Logic
                                 <attribute name='msdyncrm_segmenttype'/>
                                 <attribute name='msdyncrm_segmentsize'/>
                                 <filter type='and'>
-                                <condition attribute='msdyncrm_segmentqueryname' operator='eq' value='{SecurityElement.Escape(displayName)}'/>
+                                <condition attribute='msdyncrm_segmentqueryname' operator='eq' value='{SecurityElement.Escape(queryName)}'/>
                                 </filter>
                                 </entity>
                                 </fetch>";
                 // The lookup is by query name in the older module, not by display name.
-                EntityCollection result = _organizationService.RetrieveMultiple(new FetchExpression(fetch1));
+                EntityCollection result = _organizationService.RetrieveMultiple(new FetchExpression(fetch));
 
                 // Requires at least one matching older segment. An empty result throws here, and
                 // Translate turns that into an ArgumentException.
-                OBMEntity obmSeg2 = new OBMEntity(result[0]);
-                string rtmSegname = obmSeg2.RTMName;
+                OBMEntity obmSubSegment = new OBMEntity(result[0]);
+                string rtmSegname = obmSubSegment.RTMName;
 
                 // The new segment is looked up under the name the older record maps to, so an
                 // earlier run's segment is reused instead of duplicated.
@@ -382,29 +381,29 @@ namespace segmentMigrationplugin.Logic
                 }
                 else
                 {
-                    string json = string.Empty;
-                    string queryV1 = string.Empty;
-                    string queryv2 = string.Empty;
+                    string errors = string.Empty;
+                    string contactList = string.Empty;
+                    string translatedQuery = string.Empty;
                     SegMigration migration = new SegMigration();
                     // Dynamic segments have their own query translated recursively, so nested
                     // sub-segments are also created. Other segments are rebuilt from their contact
                     // list.
-                    if (obmSeg2.SegmentType.Value == DynamicSegmentType)
+                    if (obmSubSegment.SegmentType.Value == DynamicSegmentType)
                     {
                         // A fresh translator is used, sharing the same services. Recursion depth
                         // follows how deeply segments are nested.
                         QueryTranslator translator = new QueryTranslator(_tracingService, _organizationService);
-                        queryv2 = translator.Translate(obmSeg2.SegmentQuery);
+                        translatedQuery = translator.Translate(obmSubSegment.SegmentQuery);
                     }
                     else
                     {
-                        queryV1 = migration.GetContactList(_tracingService, _organizationService, obmSeg2);
+                        contactList = migration.GetContactList(_tracingService, _organizationService, obmSubSegment);
                     }
-                    var mktSeg2JSON = migration.CreateSegmentDefinition(_tracingService, _organizationService, obmSeg2, queryV1, queryv2, ref json);
-                    newSeg = migration.CreateSegment(_tracingService, _organizationService, mktSeg2JSON, obmSeg2, ref json);
+                    var segmentDefinitionID = migration.CreateSegmentDefinition(_tracingService, _organizationService, obmSubSegment, contactList, translatedQuery, ref errors);
+                    newSeg = migration.CreateSegment(_tracingService, _organizationService, segmentDefinitionID, obmSubSegment, ref errors);
                     // A failed create stops the translation, and Translate passes its message on.
-                    if (json != string.Empty)
-                        throw new ArgumentException(json);
+                    if (errors != string.Empty)
+                        throw new ArgumentException(errors);
                     // The name is swapped for the id of the segment just created, in the same
                     // format as an existing one.
                     query = query.Replace(match.Value, $@"SEGMENT(SEGMENT_CJO_ID_{newSeg.Replace("-", "")})");
@@ -494,15 +493,14 @@ namespace segmentMigrationplugin.Logic
             try
             {
                 query = TranslateRelate(query);
-                var transAttribute = TranslateProfile(query);
-                var trans = TranslateSubSegment(transAttribute);
-                return trans;
+                query = TranslateProfile(query);
+                return TranslateSubSegment(query);
             }
             catch (Exception exp)
             {
                 // Any failure surfaces as an ArgumentException that carries only the message. The
                 // original exception type and stack trace are not kept.
-                throw new ArgumentException(exp.Message.ToString());
+                throw new ArgumentException(exp.Message);
             }
         }
     }
