@@ -19,7 +19,7 @@ namespace segmentMigrationplugin
         private static string InteractionBehavioralCheck(ITracingService tracing, IOrganizationService service, string OBMQuery)
         {
             string error = "";
-            var dictKeyword = new HashSet<string>
+            var unsupportedKeywords = new HashSet<string>
             {
                 "ActivityContactBlocked",
                 "ActivityContactBlockedBusinessUnit",
@@ -62,7 +62,7 @@ namespace segmentMigrationplugin
             };
 
             // Only the first listed keyword found is reported.
-            foreach (var key in dictKeyword)
+            foreach (var key in unsupportedKeywords)
             {
                 if (OBMQuery.Contains(key))
                 {
@@ -96,9 +96,9 @@ namespace segmentMigrationplugin
                     if (journeyMatch.Success)
                     {
                         // new Guid throws if the quoted journey id is not a GUID.
-                        string jid = journeyMatch.Groups[1].Value;
-                        tracing.Trace("journey ID" + jid);
-                        var journeyRecord = service.Retrieve("msdyncrm_customerjourney", new Guid(jid),
+                        string journeyId = journeyMatch.Groups[1].Value;
+                        tracing.Trace("journey ID" + journeyId);
+                        var journeyRecord = service.Retrieve("msdyncrm_customerjourney", new Guid(journeyId),
                             new ColumnSet("statuscode"));
                         // Requires statuscode to be present on the journey. Any status other than
                         // 192350001 rejects the segment.
@@ -128,7 +128,7 @@ namespace segmentMigrationplugin
                     throw new ArgumentException("The mix of 'AND' and 'OR' conditions are not supported in a single block in the RTM. Consider revising segment definition before migration.");
             }
         }
-        private static OBMEntity getEntity(IOrganizationService service, string SegmentQueryName)
+        private static OBMEntity GetSegmentByQueryName(IOrganizationService service, string SegmentQueryName)
         {
             // Escape keeps quotes or angle brackets in the name from breaking the FetchXML
             // attribute.
@@ -136,8 +136,7 @@ namespace segmentMigrationplugin
             EntityCollection entityList = service.RetrieveMultiple(new FetchExpression(fetch));
             // Throws when no segment has this query name. Inside Execute's try block that
             // exception's message becomes the verdict.
-            OBMEntity sg = new OBMEntity(entityList[0]);
-            return sg;
+            return new OBMEntity(entityList[0]);
         }
         private static string SubSegmentCheck(ITracingService tracing, IOrganizationService service, string OBMQuery, Guid obmSegmentId)
         {
@@ -146,19 +145,19 @@ namespace segmentMigrationplugin
             List<string> subsegments = new List<string>();
             // The lazy match takes the text up to the first closing parenthesis as the segment
             // query name.
-            string totalRegsPattern = @"SEGMENT\((.*?)\)";
-            MatchCollection totalRegsMatches = Regex.Matches(OBMQuery, totalRegsPattern);
-            foreach (Match totalRegsMatch in totalRegsMatches)
+            string segmentPattern = @"SEGMENT\((.*?)\)";
+            MatchCollection segmentMatches = Regex.Matches(OBMQuery, segmentPattern);
+            foreach (Match segmentMatch in segmentMatches)
             {
-                OBMEntity subSegment = getEntity(service, totalRegsMatch.Groups[1].Value);
+                OBMEntity subSegment = GetSegmentByQueryName(service, segmentMatch.Groups[1].Value);
                 // A SEGMENT reference that resolves to the segment being checked is reported as a
                 // circular reference.
                 if (obmSegmentId != new Guid(subSegment.SegmentId))
                 {
-                    var checksubseg = service.Retrieve("msdyncrm_segment", new Guid(subSegment.SegmentId)
+                    var subSegmentRecord = service.Retrieve("msdyncrm_segment", new Guid(subSegment.SegmentId)
                         , new ColumnSet("msdyncrm_segmentquery", "msdyncrm_segmenttype"));
-                    string queryOfSubSegment = checksubseg.GetAttributeValue<string>("msdyncrm_segmentquery");
-                    int typeOfSubSegment = checksubseg.GetAttributeValue<OptionSetValue>("msdyncrm_segmenttype").Value;
+                    string queryOfSubSegment = subSegmentRecord.GetAttributeValue<string>("msdyncrm_segmentquery");
+                    int typeOfSubSegment = subSegmentRecord.GetAttributeValue<OptionSetValue>("msdyncrm_segmenttype").Value;
                     tracing.Trace(queryOfSubSegment);
                     // Only dynamic sub-segments whose own query references SEGMENT are rejected.
                     // Static sub-segments and single-level references pass.
@@ -180,15 +179,14 @@ namespace segmentMigrationplugin
         private static bool SegmentDoesNotHaveTooManyEntities(string query)
         {
             string entityPattern = @"PROFILE\(([^)]+)\)";
-            List<string> entities = new List<string>();
             MatchCollection entityMatches = Regex.Matches(query, entityPattern);
-            List<string> dType = new List<string>();
+            List<string> entityNames = new List<string>();
             foreach (Match entityMatch in entityMatches)
             {
-                dType.Add(entityMatch.Groups[1].Value);
+                entityNames.Add(entityMatch.Groups[1].Value);
             }
             // Counts distinct PROFILE arguments. Zero, one or two distinct entities pass.
-            int distinctTypes = dType.Distinct().Count();
+            int distinctTypes = entityNames.Distinct().Count();
             if (distinctTypes <= 2) return true;
             else return false;
         }
@@ -196,9 +194,9 @@ namespace segmentMigrationplugin
         {
             int result = 0;
             string errorMessage = string.Empty;
-            RetrieveEntityResponse getEntity = null;
+            RetrieveEntityResponse retrieveEntityResponse = null;
             Microsoft.Xrm.Sdk.Metadata.RelationshipMetadataBase relationShipMetaData = null;
-            RetrieveEntityRequest retrieveEntityRequest1 = new RetrieveEntityRequest();
+            RetrieveEntityRequest retrieveEntityRequest = new RetrieveEntityRequest();
 
             // Pass 0 searches the metadata of entityName for a relationship to entity2Name. Pass 1
             // searches the metadata of entity2Name, and the swap on the next lines makes it look
@@ -210,10 +208,10 @@ namespace segmentMigrationplugin
                 {
                     if (i == 1)
                     {
-                        retrieveEntityRequest1.RetrieveAsIfPublished = false;
-                        retrieveEntityRequest1.LogicalName = entity2Name;
-                        retrieveEntityRequest1.EntityFilters = Microsoft.Xrm.Sdk.Metadata.EntityFilters.Relationships;
-                        getEntity = service.Execute(retrieveEntityRequest1) as RetrieveEntityResponse;
+                        retrieveEntityRequest.RetrieveAsIfPublished = false;
+                        retrieveEntityRequest.LogicalName = entity2Name;
+                        retrieveEntityRequest.EntityFilters = Microsoft.Xrm.Sdk.Metadata.EntityFilters.Relationships;
+                        retrieveEntityResponse = service.Execute(retrieveEntityRequest) as RetrieveEntityResponse;
                         // The swap comes after Execute on purpose: the request must use the old
                         // entity2Name, while the lookup below must match relationships referencing
                         // the first entity.
@@ -221,11 +219,11 @@ namespace segmentMigrationplugin
                     }
                     else // 0
                     {
-                        retrieveEntityRequest1.RetrieveAsIfPublished = false;
+                        retrieveEntityRequest.RetrieveAsIfPublished = false;
                         // Fetching the Relationships for an Entity.
-                        retrieveEntityRequest1.LogicalName = entityName;
-                        retrieveEntityRequest1.EntityFilters = Microsoft.Xrm.Sdk.Metadata.EntityFilters.Relationships;
-                        getEntity = service.Execute(retrieveEntityRequest1) as RetrieveEntityResponse;
+                        retrieveEntityRequest.LogicalName = entityName;
+                        retrieveEntityRequest.EntityFilters = Microsoft.Xrm.Sdk.Metadata.EntityFilters.Relationships;
+                        retrieveEntityResponse = service.Execute(retrieveEntityRequest) as RetrieveEntityResponse;
                     }
                 }
                 catch (Exception e)
@@ -241,7 +239,7 @@ namespace segmentMigrationplugin
                     {
                         // SingleOrDefault throws when several relationships match. That is caught
                         // and treated the same as no match.
-                        relationShipMetaData = getEntity.EntityMetadata.ManyToOneRelationships.SingleOrDefault(r =>
+                        relationShipMetaData = retrieveEntityResponse.EntityMetadata.ManyToOneRelationships.SingleOrDefault(r =>
                        r.ReferencingAttribute == columnName &&
                        r.ReferencedEntity == entity2Name);
                     }
@@ -256,7 +254,7 @@ namespace segmentMigrationplugin
                         try
                         {
                             relationShipMetaData =
-                            getEntity.EntityMetadata.OneToManyRelationships.SingleOrDefault(r =>
+                            retrieveEntityResponse.EntityMetadata.OneToManyRelationships.SingleOrDefault(r =>
                             r.ReferencingAttribute == columnName &&
                             r.ReferencedEntity == entity2Name);
                         }
