@@ -65,15 +65,14 @@ namespace segmentMigrationplugin.Logic
         protected bool SegmentDoesNotHaveTooManyEntities(string query)
         {
             string matchString = @"PROFILE\(([^)]+)\)";
-            List<string> entityMayHaveOtherEntities = new List<string>();
             // A null query makes Regex.Matches throw an ArgumentNullException.
-            MatchCollection matchedWords = Regex.Matches(query, matchString);
-            List<string> finalWords = new List<string>();
-            foreach (Match match in matchedWords)
+            MatchCollection profileMatches = Regex.Matches(query, matchString);
+            List<string> entityNames = new List<string>();
+            foreach (Match match in profileMatches)
             {
-                finalWords.Add(match.Groups[1].Value);
+                entityNames.Add(match.Groups[1].Value);
             }
-            if (finalWords.Distinct().Count() <= 2)
+            if (entityNames.Distinct().Count() <= 2)
                 return true;
             return false;
         }
